@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+
+
+namespace CheckWindows10Drivers
+{
+    /// <summary>
+    /// Reads the Authenticode signers of a file and tells whether any uses a SHA-256 digest.
+    /// </summary>
+    class CertificateInfo
+    {
+        internal static bool IsFileEVSigned(string path)
+        {
+            //Get the combined certificates from the file and store them in a List
+            var certificateList = GetAuthenticodeSignatures(new FileInfo(path));
+
+            //Check if the inside certificate uses a SHA256 hash
+            foreach(var cert in certificateList)
+            {
+                // Any single SHA256 signer, outer or nested, is enough; a file signed only with
+                // other digests gives false.
+                if (cert.DigestAlgorithm.FriendlyName.ToUpper() == "SHA256")
+                    return true;
+            }
+
+            return false;
+        }
+
+
+        private static List<System.Security.Cryptography.Pkcs.SignerInfo> GetAuthenticodeSignatures(FileInfo file)
+        {
+            // Obtain the array of certificates contained in the signed file
+            var encodingType = 0;
+            var contentType = 0;
+            // CryptQueryObject fills these as out values; the store, message and context handles
+            // are never closed here, so each call leaves them open.
+            var formatType = 0;
+            var certStore = IntPtr.Zero;
+            var cryptMsg = IntPtr.Zero;
+            var context = IntPtr.Zero;
+
+            // The flags 1024 and 2 limit the query to an embedded PKCS#7 signature in binary form;
+            // an unsigned or missing file returns false and is thrown as an exception.
+            if (!NativeMethods.CryptQueryObject(NativeMethods.CERT_QUERY_OBJECT_FILE, file.FullName, 1024, 2, 0, ref encodingType, ref contentType, ref formatType, ref certStore, ref cryptMsg, ref context))
+            {
+                throw new Exception("Unable to read the signature from the file: " + file.FullName);
+            }
+
+            // The first CryptMsgGetParam call passes a null buffer only to learn the needed size,
+            // and the second fills a buffer of exactly that size. Neither return value is checked.
+            var dataLength = 0;
+            NativeMethods.CryptMsgGetParam(
+                cryptMsg,
+                (int)0x0000001d, // CMSG_SIGNER_CERT_INFO_PARAM,
+                0,
+                null,
+                ref dataLength);
+
+            var data = new byte[dataLength];
+            NativeMethods.CryptMsgGetParam(
+                cryptMsg,
+                (int)0x0000001d, // CMSG_SIGNER_CERT_INFO_PARAM,
+                0,
+                data,
+                ref dataLength);
+
+            var cms = new System.Security.Cryptography.Pkcs.SignedCms();
+            cms.Decode(data);
+
+            var outerSigners = cms.SignerInfos.Cast<System.Security.Cryptography.Pkcs.SignerInfo>().ToList();
+            // Nested signatures sit in unsigned attributes of the outer signers, so a dual-signed
+            // file has its SHA-256 signer found only at this level.
+            var innerSigners = GetInnerAuthenticodeSignatures(outerSigners);
+
+            var allSigners = outerSigners.ToList();
+            allSigners.AddRange(innerSigners);
+            return allSigners;
+        }
+
+        private static List<System.Security.Cryptography.Pkcs.SignerInfo> GetInnerAuthenticodeSignatures(List<System.Security.Cryptography.Pkcs.SignerInfo> outerCertificates)
+        {
+            var list = new List<System.Security.Cryptography.Pkcs.SignerInfo>();
+            foreach (var outerCertificate in outerCertificates)
+            {
+                // Every unsigned attribute is tried, not just nested signatures; those that are
+                // not CMS fail to decode and are skipped by the empty catch.
+                foreach (var item in outerCertificate.UnsignedAttributes)
+                {
+                    try
+                    {
+                        var cms = new System.Security.Cryptography.Pkcs.SignedCms();
+                        cms.Decode(item.Values[0].RawData);
+                        list.AddRange(cms.SignerInfos.Cast<System.Security.Cryptography.Pkcs.SignerInfo>());
+                    }
+                    catch
+                    {
+                        // intentionally ignored
+                    }
+                }
+            }
+            return list;
+        }
+    }
+}
