@@ -35,8 +35,8 @@ namespace CheckWindows10Drivers
             // Obtain the array of certificates contained in the signed file
             var encodingType = 0;
             var contentType = 0;
-            // CryptQueryObject fills these as out values; the store, message and context handles
-            // are never closed here, so each call leaves them open.
+            // CryptQueryObject fills these as out values; the message and store handles are closed
+            // once the message has been copied out.
             var formatType = 0;
             var certStore = IntPtr.Zero;
             var cryptMsg = IntPtr.Zero;
@@ -66,6 +66,8 @@ namespace CheckWindows10Drivers
                 0,
                 data,
                 ref dataLength);
+            NativeMethods.CryptMsgClose(cryptMsg);
+            NativeMethods.CertCloseStore(certStore, 0);
 
             var cms = new System.Security.Cryptography.Pkcs.SignedCms();
             cms.Decode(data);

@@ -2,7 +2,7 @@
  * Stand-in for Windows' crypt32.dll, so that CheckWindows10Drivers runs under Mono on Linux.
  * Only the members that src/NativeMethods.cs calls: CryptQueryObject reads the embedded
  * Authenticode signature (a PKCS#7 SignedData) from a PE file's certificate table, and
- * CryptMsgGetParam hands those bytes on.
+ * CryptMsgGetParam hands those bytes on, and CryptMsgClose frees them.
  */
 #include <iconv.h>
 #include <stdint.h>
@@ -136,5 +136,19 @@ int CryptMsgGetParam(void *msg, uint32_t paramType, uint32_t index, void *data, 
     if (available < message->length)
         return 0;
     memcpy(data, message->bytes, message->length);
+    return 1;
+}
+
+int CryptMsgClose(void *msg)
+{
+    free(msg);
+    return 1;
+}
+
+/* The stand-in opens no store, so the handle it gets is null and there is nothing to close. */
+int CertCloseStore(void *certStore, uint32_t flags)
+{
+    (void)certStore;
+    (void)flags;
     return 1;
 }
