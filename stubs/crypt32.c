@@ -85,7 +85,7 @@ int CryptQueryObject(uint32_t objectType, const void *object, uint32_t expectedC
        data directories start; directory 4 is the certificate table, addressed by file offset. */
     pe = size >= 0x40 ? ReadLittleEndian(data + 0x3C, 4) : 0;
     optional = pe + 24;
-    if (pe > 0 && optional + 2 <= (uint64_t)size && memcmp(data + pe, "PE\0\0", 4) == 0)
+    if (pe > 0 && (uint64_t)pe + 26 <= (uint64_t)size && memcmp(data + pe, "PE\0\0", 4) == 0)
     {
         switch (ReadLittleEndian(data + optional, 2))
         {
