@@ -87,10 +87,12 @@ namespace CheckWindows10Drivers
             var list = new List<System.Security.Cryptography.Pkcs.SignerInfo>();
             foreach (var outerCertificate in outerCertificates)
             {
-                // Every unsigned attribute is tried, not just nested signatures; those that are
-                // not CMS fail to decode and are skipped by the empty catch.
+                // Only nested signatures are tried: an RFC 3161 timestamp is CMS as well, but its
+                // signer is the timestamp authority. Those that fail to decode are skipped.
                 foreach (var item in outerCertificate.UnsignedAttributes)
                 {
+                    if (item.Oid.Value != "1.3.6.1.4.1.311.2.4.1") // szOID_NESTED_SIGNATURE
+                        continue;
                     try
                     {
                         var cms = new System.Security.Cryptography.Pkcs.SignedCms();

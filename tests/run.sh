@@ -10,10 +10,13 @@ drivers=(avgntflt.sys avipbb.sys avkmgr.sys avnetflt.sys avusbflt.sys)
 passed=0 failed=0
 
 openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=test -keyout "$work/key.pem" -out "$work/cert.pem" 2>/dev/null
+openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=tsa -addext "extendedKeyUsage=critical,timeStamping" \
+    -keyout "$work/tsakey.pem" -out "$work/tsa.pem" 2>/dev/null
 sign() { osslsigncode sign -certs "$work/cert.pem" -key "$work/key.pem" "$@" >/dev/null; }
 sign -h sha256 -in "$exe" -out "$work/sha256"
 sign -h sha1 -in "$exe" -out "$work/sha1"
 sign -nest -h sha256 -in "$work/sha1" -out "$work/dual"
+osslsigncode add -h sha256 -TSA-certs "$work/tsa.pem" -TSA-key "$work/tsakey.pem" -in "$work/sha1" -out "$work/sha1ts" >/dev/null
 cp "$exe" "$work/unsigned"
 
 # check NAME EXPECTED_CODE EXPECTED_OUTPUT ARGS...
@@ -46,6 +49,7 @@ check "SHA-256 signed first driver" 0 "$installed" "$(folder sha256)"
 check "dual-signed first driver" 0 "$installed" "$(folder dual)"
 check "SHA-1 driver, then a SHA-256 one" 0 "$installed" "$(folder sha1 sha256)"
 check "all SHA-1 only" 1 "$missing" "$(folder sha1 sha1 sha1 sha1 sha1)"
+check "SHA-1 drivers with a SHA-256 timestamp" 1 "$missing" "$(folder sha1ts sha1ts sha1ts sha1ts sha1ts)"
 dir=$(folder sha1 unsigned sha256)
 check "unsigned driver before a SHA-256 one" 1 \
     "Unable to read the signature from the file: $dir/avipbb.sys\n[Warning]\tCan't check drivers signature\n$missing" "$dir"
