@@ -10,10 +10,10 @@ namespace CheckWindows10Drivers
         /// Values follow the PROCESSOR_ARCHITECTURE codes returned by GetNativeSystemInfo; any
         /// other value counts as not 64-bit.
         /// </summary>
-        internal enum ProcessorArchiterctur : ushort
+        internal enum ProcessorArchitecture : ushort
         {
             AMD64 = 9,
-            IA646 = 10
+            IA32_ON_WIN64 = 10
         }
 
 
@@ -25,7 +25,7 @@ namespace CheckWindows10Drivers
         [StructLayout(LayoutKind.Sequential)]
         internal struct SYSTEM_INFO
         {
-            public ProcessorArchiterctur processorArchitecture;
+            public ProcessorArchitecture processorArchitecture;
             ushort reserved;
             public uint pageSize;
             public IntPtr minimumApplicationAddress;

@@ -26,8 +26,8 @@ namespace CheckWindows10Drivers
             var sysInfo = new NativeMethods.SYSTEM_INFO();
             NativeMethods.GetNativeSystemInfo(ref sysInfo);
 
-            return (sysInfo.processorArchitecture == NativeMethods.ProcessorArchiterctur.AMD64 ||
-                    sysInfo.processorArchitecture == NativeMethods.ProcessorArchiterctur.IA646);
+            return (sysInfo.processorArchitecture == NativeMethods.ProcessorArchitecture.AMD64 ||
+                    sysInfo.processorArchitecture == NativeMethods.ProcessorArchitecture.IA32_ON_WIN64);
         }
         #endregion
 
