@@ -12,7 +12,7 @@ namespace CheckWindows10Drivers
     /// </summary>
     class CertificateInfo
     {
-        internal static bool IsFileEVSigned(string path)
+        internal static bool IsFileSha256Signed(string path)
         {
             //Get the combined certificates from the file and store them in a List
             var certificateList = GetAuthenticodeSignatures(new FileInfo(path));

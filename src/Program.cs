@@ -66,7 +66,7 @@ namespace CheckWindows10Drivers
                 {
                     // The check stops at the first SHA-256 signed driver. An unsigned or missing
                     // earlier driver throws and ends the whole check as not installed.
-                    if (driverNames.Select(driver => Path.Combine(pathToDriverDirectory, driver)).Any(CertificateInfo.IsFileEVSigned))
+                    if (driverNames.Select(driver => Path.Combine(pathToDriverDirectory, driver)).Any(CertificateInfo.IsFileSha256Signed))
                         isInstalled = true;
                 }
                 catch (Exception pe)
