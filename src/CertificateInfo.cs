@@ -14,15 +14,15 @@ namespace CheckWindows10Drivers
     {
         internal static bool IsFileSha256Signed(string path)
         {
-            //Get the combined certificates from the file and store them in a List
-            var certificateList = GetAuthenticodeSignatures(new FileInfo(path));
+            //Get the outer and nested signers from the file and store them in a List
+            var signerList = GetAuthenticodeSignatures(new FileInfo(path));
 
-            //Check if the inside certificate uses a SHA256 hash
-            foreach(var cert in certificateList)
+            //Check if any signer uses a SHA256 hash
+            foreach(var signer in signerList)
             {
                 // Any single SHA256 signer, outer or nested, is enough; a file signed only with
                 // other digests gives false.
-                if (cert.DigestAlgorithm.FriendlyName.ToUpper() == "SHA256")
+                if (signer.DigestAlgorithm.FriendlyName.ToUpper() == "SHA256")
                     return true;
             }
 
@@ -82,14 +82,14 @@ namespace CheckWindows10Drivers
             return allSigners;
         }
 
-        private static List<System.Security.Cryptography.Pkcs.SignerInfo> GetInnerAuthenticodeSignatures(List<System.Security.Cryptography.Pkcs.SignerInfo> outerCertificates)
+        private static List<System.Security.Cryptography.Pkcs.SignerInfo> GetInnerAuthenticodeSignatures(List<System.Security.Cryptography.Pkcs.SignerInfo> outerSigners)
         {
             var list = new List<System.Security.Cryptography.Pkcs.SignerInfo>();
-            foreach (var outerCertificate in outerCertificates)
+            foreach (var outerSigner in outerSigners)
             {
                 // Only nested signatures are tried: an RFC 3161 timestamp is CMS as well, but its
                 // signer is the timestamp authority. Those that fail to decode are skipped.
-                foreach (var item in outerCertificate.UnsignedAttributes)
+                foreach (var item in outerSigner.UnsignedAttributes)
                 {
                     if (item.Oid.Value != "1.3.6.1.4.1.311.2.4.1") // szOID_NESTED_SIGNATURE
                         continue;
