@@ -54,7 +54,7 @@ namespace CheckWindows10Drivers
             var dataLength = 0;
             NativeMethods.CryptMsgGetParam(
                 cryptMsg,
-                (int)0x0000001d, // CMSG_SIGNER_CERT_INFO_PARAM,
+                0x0000001d, // CMSG_ENCODED_MESSAGE
                 0,
                 null,
                 ref dataLength);
@@ -62,7 +62,7 @@ namespace CheckWindows10Drivers
             var data = new byte[dataLength];
             NativeMethods.CryptMsgGetParam(
                 cryptMsg,
-                (int)0x0000001d, // CMSG_SIGNER_CERT_INFO_PARAM,
+                0x0000001d, // CMSG_ENCODED_MESSAGE
                 0,
                 data,
                 ref dataLength);
