@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using NativeMethods = CheckWindows10Drivers.NativeMethods;
 
 
 namespace CheckWindows10Drivers
