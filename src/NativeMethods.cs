@@ -69,7 +69,7 @@ namespace CheckWindows10Drivers
         #endregion
 
 
-        #region Crypt32 Native.dll wrapper
+        #region Crypt32.dll wrapper
 
         [DllImport("crypt32.dll", EntryPoint = "CryptQueryObject", CharSet = CharSet.Auto, SetLastError = true)]
         internal static extern bool CryptQueryObject(
